@@ -41,8 +41,7 @@ namespace VzClientSDKDemo
                    ";Max Pool Size=" + MaxPool +
                    ";Min Pool Size=" + MinPool +
                    ";Connect Timeout=" + Conn_Timeout +
-                   ";Connection Lifetime=" + Conn_Lifetime +
-                   ";Asynchronous Processing=" + Asyn_Process + ";";
+                   ";Connection Lifetime=" + Conn_Lifetime + ";";
         }
 
         private static string SqlText(string value)
@@ -246,8 +245,7 @@ namespace VzClientSDKDemo
             string stringMyCon = ConfigHelper.GetAppConfig("oneDataBase");
             string sqlStr = "";
             // An empty "oneDataBase" setting selects the multi-company form, which joins fac for
-            // the company code. The else form skips fac and 新客户, so FYHardPlateResult, which reads
-            // rows["新客户"], throws on it.
+            // the company code. The else form skips fac.
             if (string.IsNullOrEmpty(stringMyCon))
             {
                 //多个数据库一起
@@ -303,7 +301,9 @@ namespace VzClientSDKDemo
             }
             else
             {
-                sqlStr = string.Format(@"SELECT top 1 资料完整度, nowtime = CONVERT(varchar(100), GETDATE(), 120), aa.*  from
+                sqlStr = string.Format(@"SELECT top 1 资料完整度, nowtime = CONVERT(varchar(100), GETDATE(), 120), aa.*,
+                                 case when  (SELECT CONVERT(char(10),初始日期,121) from carinfo WHERE 车牌号=aa.车牌号)=CONVERT(char(10),
+                                          aa.进厂日期,121) then 1 ELSE 0 END as 新客户  from
                                     (select jcd.进厂日期,jcd.送修人,jcd.进厂方式,jcd.里程, jcd.操作员 ,jcd.zt,jcd.工号, car.车牌号,car.型号,car.车辆单位,car.地区,car.品牌,car.车身颜色
                                     ,car.车辆分类,car.car_id,资料完整度 = CASE WHEN len(rtrim(carxsz.车辆类型)) 
                                         > 1 THEN 1 ELSE 0 END + CASE WHEN len(CARXSZ.车主) 

@@ -1,0 +1,17 @@
+-- Seed of every new database of the SQL Server stand-in: one customer code pointing at the
+-- stand-in's shop database, fac 1 with wash settings and price, a car with an open visit (zt 1)
+-- and an open issue, and a car whose last visit is finished (zt 3).
+INSERT INTO Appuserset VALUES(1, '示例汽修', '127.0.0.1', 'shop', 'sa', 'sa', 'DEMO01', '2030-12-31', '1433', 1)
+INSERT INTO fac VALUES(1, 'DEMO01')
+INSERT INTO syscont VALUES(1, '精洗', '洗车', '洗车组', '王师傅')
+INSERT INTO 工时项目 VALUES(1, '洗车', '精洗', 30)
+INSERT INTO car(车牌号, 型号, 车辆单位, 地区, 品牌, 车身颜色, 车辆分类, 客户经理) VALUES('粤A12345', '帕萨特', '个人', '广州', '大众', '白', '轿车', '')
+INSERT INTO carinfo VALUES(1, '粤A12345', '老客户', '2025-03-02 10:00:00', '2026-12-01 09:30:00', '2026-06-01', '张伟', 'wx-zhangwei', '52000')
+INSERT INTO carxsz VALUES(1, '粤A12345', '小型轿车', '张伟', 'EA888123456', 'LSVAA4182E2123456', '大众汽车SVW7183', '2014-05-20', '1950', '2014-05-20', '广州市天河区体育西路1号')
+INSERT INTO jcd(工号, 车牌号, 进厂日期, 操作员, 里程, 维修类别, 送修人, zt, 进厂方式, fac_id) VALUES('3-261201-001', '粤A12345', '2026-12-01 09:30:00', '李顾问', '52000', '保养', '张伟', 1, '自驾', 1)
+INSERT INTO ylwt VALUES('粤A12345', '左前门异响', '李顾问', 0, '2026-12-01 10:00:00')
+INSERT INTO ylwt VALUES('粤A12345', '更换雨刮', '李顾问', 1, '2026-12-05 10:00:00')
+INSERT INTO car(车牌号, 型号, 车辆单位, 地区, 品牌, 车身颜色, 车辆分类, 客户经理) VALUES('粤B67890', '雅阁', '个人', '广州', '本田', '黑', '轿车', '陈经理')
+INSERT INTO carinfo VALUES(2, '粤B67890', '老客户', '2024-08-08 08:00:00', '2026-11-20 08:00:00', '', '刘强', NULL, '80000')
+INSERT INTO carxsz(car_id, 车牌号, 车主) VALUES(2, '粤B67890', '刘强')
+INSERT INTO jcd(工号, 车牌号, 进厂日期, 操作员, 里程, 维修类别, 送修人, zt, 进厂方式, fac_id) VALUES('3-261120-001', '粤B67890', '2026-11-20 08:00:00', '李顾问', '80000', '维修', '刘强', 3, '自驾', 1)
