@@ -8,20 +8,18 @@ namespace VzClientSDKDemo.Untils
     /// </summary>
     public class ConfigHelper
     {
+        /// <summary>
+        /// Reads the file each time, so a value written by UpdateAppConfig is seen at once.
+        /// </summary>
         public static string GetAppConfig(string strKey)
         {
-            return ConfigurationManager.AppSettings[strKey];
+            KeyValueConfigurationElement element = OpenConfig().AppSettings.Settings[strKey];
+            return element == null ? null : element.Value;
         }
 
-        /// <summary>
-        /// Writes the value into the config file and refreshes the section, so the next
-        /// GetAppConfig sees it.
-        /// </summary>
         public static void UpdateAppConfig(string newKey, string newValue)
         {
-            ExeConfigurationFileMap map = new ExeConfigurationFileMap();
-            map.ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
+            Configuration config = OpenConfig();
             if (config.AppSettings.Settings[newKey] != null)
             {
                 config.AppSettings.Settings[newKey].Value = newValue;
@@ -32,6 +30,13 @@ namespace VzClientSDKDemo.Untils
             }
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("appSettings");
+        }
+
+        private static Configuration OpenConfig()
+        {
+            ExeConfigurationFileMap map = new ExeConfigurationFileMap();
+            map.ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            return ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
         }
     }
 }
