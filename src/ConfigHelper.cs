@@ -8,28 +8,37 @@ namespace VzClientSDKDemo.Untils
     /// </summary>
     public class ConfigHelper
     {
+        // Settings are read on pool threads while another thread may write the file.
+        private static readonly object FileLock = new object();
+
         /// <summary>
         /// Reads the file each time, so a value written by UpdateAppConfig is seen at once.
         /// </summary>
         public static string GetAppConfig(string strKey)
         {
-            KeyValueConfigurationElement element = OpenConfig().AppSettings.Settings[strKey];
-            return element == null ? null : element.Value;
+            lock (FileLock)
+            {
+                KeyValueConfigurationElement element = OpenConfig().AppSettings.Settings[strKey];
+                return element == null ? null : element.Value;
+            }
         }
 
         public static void UpdateAppConfig(string newKey, string newValue)
         {
-            Configuration config = OpenConfig();
-            if (config.AppSettings.Settings[newKey] != null)
+            lock (FileLock)
             {
-                config.AppSettings.Settings[newKey].Value = newValue;
+                Configuration config = OpenConfig();
+                if (config.AppSettings.Settings[newKey] != null)
+                {
+                    config.AppSettings.Settings[newKey].Value = newValue;
+                }
+                else
+                {
+                    config.AppSettings.Settings.Add(newKey, newValue);
+                }
+                config.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection("appSettings");
             }
-            else
-            {
-                config.AppSettings.Settings.Add(newKey, newValue);
-            }
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
         }
 
         private static Configuration OpenConfig()
