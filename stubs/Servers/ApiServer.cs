@@ -2,7 +2,6 @@
 // push users from pushusers.json, and the car logo and upload files.
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Servers;
@@ -37,7 +36,7 @@ public class ApiServer(string dataDir)
                 string name = upload["name"] + "." + upload["type"];
                 Directory.CreateDirectory(Path.Combine(dataDir, "upload"));
                 File.WriteAllBytes(Path.Combine(dataDir, "upload", name), Convert.FromBase64String((string)upload["data"]!));
-                reply = JsonSerializer.Serialize($"http://{context.Request.Url.Authority}/upload/{name}");
+                reply = $"\"http://{context.Request.Url.Authority}/upload/{name}\"";
                 break;
             case "api/BossPush":
                 lock (this)
