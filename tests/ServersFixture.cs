@@ -53,6 +53,7 @@ namespace VzClientSDKDemo.Tests
         {
             servers.Kill();
             servers.WaitForExit();
+            Directory.Delete(DataDir, true);
         }
 
         /// <summary>Waits up to 30 seconds for the condition, as background work finishes.</summary>

@@ -51,7 +51,6 @@ public class TdsServer(string dataDir)
                             database = new Database(dataDir, name.Length > 0 ? name : "master");
                         }
                         EnvChange(reply, 1, BVarChar(name), BVarChar("master"));
-                        EnvChange(reply, 7, BVarByte(Collation), BVarByte([]));
                         EnvChange(reply, 4, BVarChar(packetSize.ToString()), BVarChar("4096"));
                         Token(reply, 0xAD, w =>
                         {
