@@ -22,8 +22,13 @@ public class Result
 public class Database : IDisposable
 {
     static readonly string[] StatementStarts = ["SELECT", "INSERT", "UPDATE", "DELETE", "EXEC", "CREATE"];
+    static readonly Regex ProcedurePattern = new(@"^\s*CREATE\s+PROC(EDURE)?\s+(\w+)(.*?)\bAS\b(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    // The procedures of sql/schema.sql, read once for every connection.
+    static readonly Dictionary<string, (string[] Parameters, string Body)> Procedures = Batches("schema.sql")
+        .Select(batch => ProcedurePattern.Match(batch)).Where(m => m.Success)
+        .ToDictionary(m => m.Groups[2].Value.ToLowerInvariant(),
+            m => (Regex.Matches(m.Groups[3].Value, @"@\w+").Select(p => p.Value).ToArray(), m.Groups[4].Value));
     readonly SqliteConnection connection;
-    readonly Dictionary<string, (string[] Parameters, string Body)> procedures;
     SqliteTransaction? transaction;
 
     /// <summary>Opens the database's file in dataDir; a new one gets the schema, then the seed.</summary>
@@ -39,23 +44,9 @@ public class Database : IDisposable
         connection.CreateFunction("convert", (string type, object? value, long style) => ConvertTo(type, value, style));
         connection.CreateFunction("datediff", (string unit, object? start, object? end) =>
             ToDate(start) is DateTime a && ToDate(end) is DateTime b ? (b.Date - a.Date).Days : (int?)null);
-        procedures = [];
-        foreach (string batch in Batches("schema.sql"))
-        {
-            Match m = Regex.Match(batch, @"^\s*CREATE\s+PROC(EDURE)?\s+(\w+)(.*?)\bAS\b(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            if (m.Success)
-            {
-                string[] parameters = Regex.Matches(m.Groups[3].Value, @"@\w+").Select(p => p.Value).ToArray();
-                procedures[m.Groups[2].Value.ToLowerInvariant()] = (parameters, m.Groups[4].Value);
-            }
-            else if (isNew)
-            {
-                Run(batch, _ => { });
-            }
-        }
         if (isNew)
         {
-            foreach (string batch in Batches("seed.sql"))
+            foreach (string batch in Batches("schema.sql").Where(b => !ProcedurePattern.IsMatch(b)).Concat(Batches("seed.sql")))
             {
                 Run(batch, _ => { });
             }
@@ -98,7 +89,7 @@ public class Database : IDisposable
             List<string> words = statement.Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
             if (words[0].Equals("EXEC", StringComparison.OrdinalIgnoreCase))
             {
-                var (names, body) = procedures[words[1].ToLowerInvariant()];
+                var (names, body) = Procedures[words[1].ToLowerInvariant()];
                 var values = new Dictionary<string, object>();
                 string[] args = words.Skip(2).Where(w => w != ",").ToArray();
                 for (int i = 0; i < names.Length; i++)
