@@ -28,6 +28,8 @@ namespace VzClientSDKDemo
         //缓存数据库连接池
         private SqlConnection SqlDrConn = null;
 
+        private static readonly object WxghLock = new object();
+
         public string mycon = "";
 
         public static string serverURL = ConfigHelper.GetAppConfig("fyConURL");
@@ -177,8 +179,8 @@ namespace VzClientSDKDemo
 
         /// <summary>
         /// Opens a new connection for every call and returns every result set of sqlStr as its own
-        /// table. On any error it shows a message box and returns null. Callers index the result
-        /// without checking, so they throw on that null.
+        /// table. On any error it shows a message box and returns an empty DataSet, so callers
+        /// find no rows.
         /// </summary>
         public DataSet SearchSqlWithDataTable(String sqlStr, string database)
         {
@@ -216,7 +218,7 @@ namespace VzClientSDKDemo
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
-                return null;
+                return new DataSet();
             }
             finally
             {
@@ -318,13 +320,14 @@ namespace VzClientSDKDemo
                                           > 5 THEN 1 ELSE 0 END + CASE WHEN LEN(总质量) 
                                     > 3 THEN 1 ELSE 0 END + CASE WHEN 发证日期 > '1980-1-1' THEN
                                     1 ELSE 0 END + CASE WHEN len(住址) 
-                                    > 6 THEN 1 ELSE 0 END,car.客户经理,carxsz.发证日期,carinfo.客户关系,carinfo.初始日期,carinfo.最后日期,carinfo.byrq,carinfo.联系人  from ((car 
+                                    > 6 THEN 1 ELSE 0 END,car.客户经理,carxsz.发证日期,carinfo.客户关系,carinfo.初始日期,carinfo.最后日期,carinfo.byrq,carinfo.联系人{1}  from ((car 
                                     left outer join carinfo on car.车牌号 = carinfo.车牌号) 
                                 left join jcd on car.车牌号 = jcd.车牌号)
                                 left outer join carxsz on car.车牌号 = carxsz.车牌号                                
                                 where car.车牌号 ='{0}')aa
                                  ORDER BY aa.进厂日期 DESC
-                                 SELECT TOP 1 主题,创建人 from ylwt WHERE 车牌号 = '{0}' and ok = 0 ORDER BY 创建日期 DESC ", SqlText(carNumber.Trim()));
+                                 SELECT TOP 1 主题,创建人 from ylwt WHERE 车牌号 = '{0}' and ok = 0 ORDER BY 创建日期 DESC ", SqlText(carNumber.Trim()),
+                                 isWxUser ? ",wechatUser = case when carinfo.openid is null then '' else carinfo.openid end" : "");
             }
             return sqlStr;
         }
@@ -592,13 +595,13 @@ namespace VzClientSDKDemo
         public static string InsertJcd(FYPlateCarSearchModel model, XcModel xcModel, GYCameraTypeModel cameraModel, bool isAppointYwy)
         {
             // Inserts the jcd order with ZT 1, then dtjcd, then the workzj line, all under
-            // model.WorkNumber. Xcdj goes into the SQL without quotes, so a null price leaves the
-            // 工时 value empty.
+            // model.WorkNumber. Xcdj is quoted as in workzj, so a missing price ('') still makes a
+            // valid statement.
             string str = string.Format(
               @"INSERT INTO jcd(工号,车牌号,预计完工日,进厂日期,操作员,里程,维修类别,送修人,ZT,进厂方式,fac_id,cs_id,材料,其他,工时,总计,fac,验车人,验车日期,油箱) 
-                                            VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}','00000',0.00,0.00,{11},0.00,1,'','{12}','') ",
+                                            VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}','00000',0.00,0.00,'{11}',0.00,1,'','{12}','') ",
                 SqlText(model.WorkNumber), SqlText(model.CarNumber), SqlText(model.NowTime), SqlText(model.NowTime), SqlText(isAppointYwy ? cameraModel.Ywy : model.SA), SqlText(model.Gls), SqlText(xcModel.XcLb),
-                SqlText(model.SendPerson), "1", SqlText(model.InFacType), SqlText(model.FacID), xcModel.Xcdj,SqlText(model.NowTime));
+                SqlText(model.SendPerson), "1", SqlText(model.InFacType), SqlText(model.FacID), SqlText(Convert.ToString(xcModel.Xcdj)),SqlText(model.NowTime));
 
             string str2 = string.Format(
                 @" INSERT INTO dtjcd(工号,备注,ZT,fac_id,初审时间,初审人,付款方式,客户确认,优惠方式,动态上报,hykh,hkyd) VALUES('{0}','{1}','{2}','{3}','','','','','','','{4}','{5}') ",
@@ -621,51 +624,56 @@ namespace VzClientSDKDemo
 
         public static WxghModel InsertJcdWxgh(GYUntil until, FYPlateCarSearchModel model, XcModel xcModel, GYCameraTypeModel cameraModel, bool isAppointYwy)
         {
-            // SelectWxgh already returns wxgh+1, so the value read here is the number to use next,
-            // and the UPDATE below moves the stored counter up to match it.
-            WxghModel wxghModel = until.SearchWxgh();
-
-            if (wxghModel == null)
+            // Cars ordered at once on pool threads would read the same counter, so the counter is
+            // read and moved up under one lock.
+            lock (WxghLock)
             {
-                //如果为空,插入一条数据
-                wxghModel = new WxghModel()
+                // SelectWxgh already returns wxgh+1, so the value read here is the number to use next,
+                // and the UPDATE below moves the stored counter up to match it.
+                WxghModel wxghModel = until.SearchWxgh();
+
+                if (wxghModel == null)
                 {
-                    Wxgh = "1",
-                    DateTime = model.NowTime,
-                    IsInsert = true,
-                };
-                Console.WriteLine("wxghModel ={0}", wxghModel.Wxgh);
-            }
-            else
-            {
-                //修改
-                wxghModel.IsInsert = false;
-            }
+                    //如果为空,插入一条数据
+                    wxghModel = new WxghModel()
+                    {
+                        Wxgh = "1",
+                        DateTime = model.NowTime,
+                        IsInsert = true,
+                    };
+                    Console.WriteLine("wxghModel ={0}", wxghModel.Wxgh);
+                }
+                else
+                {
+                    //修改
+                    wxghModel.IsInsert = false;
+                }
 
-            //DateTime初始化 
-            DateTime zeroTime = Convert.ToDateTime(model.NowTime);
-            string date = zeroTime.ToString("yyMMdd");
-            // Work number is "3-" plus the yyMMdd of NowTime plus the counter padded to three
-            // digits, e.g. counter 7 on a NowTime of 2019-03-05 gives "3-190305-007". A counter of
-            // 1000 or more still prints in full, as four digits.
-            model.WorkNumber = string.Format("3-{0}-{1:000}", date, Convert.ToInt32(wxghModel.Wxgh));
-            // InsertJcd reads model.WorkNumber, so the work number has to be set on the model
-            // before this line.
-            string SqlStr = InsertJcd(model, xcModel, cameraModel, isAppointYwy);
-            // The jcd, dtjcd, workzj and counter statements are joined into one batch, so
-            // UpdateOrInsSql runs them all in a single transaction.
-            if (wxghModel.IsInsert)
-            {
-                SqlStr += InsertWxgh(wxghModel);
+                //DateTime初始化 
+                DateTime zeroTime = Convert.ToDateTime(model.NowTime);
+                string date = zeroTime.ToString("yyMMdd");
+                // Work number is "3-" plus the yyMMdd of NowTime plus the counter padded to three
+                // digits, e.g. counter 7 on a NowTime of 2019-03-05 gives "3-190305-007". A counter of
+                // 1000 or more still prints in full, as four digits.
+                model.WorkNumber = string.Format("3-{0}-{1:000}", date, Convert.ToInt32(wxghModel.Wxgh));
+                // InsertJcd reads model.WorkNumber, so the work number has to be set on the model
+                // before this line.
+                string SqlStr = InsertJcd(model, xcModel, cameraModel, isAppointYwy);
+                // The jcd, dtjcd, workzj and counter statements are joined into one batch, so
+                // UpdateOrInsSql runs them all in a single transaction.
+                if (wxghModel.IsInsert)
+                {
+                    SqlStr += InsertWxgh(wxghModel);
+                }
+                else
+                {
+                    SqlStr += UpdateWxgh();
+                }
+                // The returned result is not checked, so a rolled-back batch still returns the counter
+                // model.
+                until.UpdateOrInsSql(SqlStr);
+                return wxghModel;
             }
-            else
-            {
-                SqlStr += UpdateWxgh();
-            }
-            // The returned result is not checked, so a rolled-back batch still returns the counter
-            // model.
-            until.UpdateOrInsSql(SqlStr);
-            return wxghModel;
         }
 
         /// <summary>
@@ -702,8 +710,9 @@ namespace VzClientSDKDemo
                             isChangeCar = false;
                             // Zt 1 or 2 adds a workzj line to the current work number, after
                             // checking that the same item is not already there. Zt 3 or 4 opens a
-                            // new order with a new number. Any other Zt does nothing.
-                            if (model.Zt == 1 || model.Zt == 2)
+                            // new order with a new number. Any other Zt, or no wash settings for
+                            // the fac (xcModel null), does nothing.
+                            if (xcModel != null && (model.Zt == 1 || model.Zt == 2))
                             {
                                 //约车进厂 进厂洗车  并且判断是否重复
                                 JcdModel jcdModel = until.SelectJcd(model, xcModel.XcName);
@@ -714,7 +723,7 @@ namespace VzClientSDKDemo
                                     Console.WriteLine("jcdModel = {0},{1},{2}", jcdModel.IsRecur, xcModel.XcName, upDateOrInsModel.isChange);
                                 }
                             }
-                            else if (model.Zt == 3 || model.Zt == 4)
+                            else if (xcModel != null && (model.Zt == 3 || model.Zt == 4))
                             {
                                 //进厂 订单洗车
                                 InsertJcdWxgh(until, model, xcModel, cameraModel, isAppointYwy);
@@ -724,7 +733,7 @@ namespace VzClientSDKDemo
                         {
                             //没有进厂是车辆 isAutoNewJcd
                             isChangeCar = true;
-                            if (isAutoNewJcd)
+                            if (isAutoNewJcd && xcModel != null)
                             {
                                 //先插入car 
                                 FYUpDateOrInsModel upDateOrInsModel = until.UpdateOrInsSql(InsertCar(model.CarNumber.ToString().Trim()));
@@ -801,8 +810,9 @@ namespace VzClientSDKDemo
                     model.isChange = true;
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Console.WriteLine("执行错误：" + e.Message);
                 myTrans.Rollback();
             }
             finally
@@ -889,6 +899,12 @@ namespace VzClientSDKDemo
                 // Any non-error response counts as present. A 404 throws inside GetResponse and
                 // ends up as false.
                 result = response != null;
+            }
+            catch (WebException e)
+            {
+                // The error response of a 404 still holds its connection until it is closed below.
+                response = e.Response;
+                result = false;
             }
             catch
             {

@@ -57,6 +57,8 @@ namespace VzClientSDKDemo.Tests
                 FYPlateCarSearchModel model = new GYUntil().FYHardPlateResult("粤A12345");
                 Assert.Equal("3-261201-001", model.WorkNumber);
                 Assert.Equal("0", model.IsNewUser);
+                ServersFixture.WithSetting("isWeChatUser", "1", () =>
+                    Assert.Equal("wx-zhangwei", new GYUntil().FYHardPlateResult("粤A12345").WeChatUser));
             });
         }
 

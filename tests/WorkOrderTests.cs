@@ -110,6 +110,11 @@ namespace VzClientSDKDemo.Tests
             Assert.Equal(1, counter.Rows.Count);
             Assert.Equal(2, counter.Rows[0][0]);
             Assert.Equal(2, ServersFixture.Shop("select * from jcd where 车牌号 = '粤E66666'").Rows.Count);
+
+            // A wash item with no price row still gets its order.
+            until.UpdateOrInsSql("INSERT INTO syscont VALUES(2, '普洗', '洗车', '洗车组', '王师傅')");
+            ServersFixture.WithSetting("SelectFac", "2", () => GYUntil.InsertJcdWxgh(until, model, until.SelectXc(), Camera("洗车"), false));
+            Assert.Equal(1, ServersFixture.Shop("select * from jcd where 工号 = '" + today + "003'").Rows.Count);
         }
 
         private static void Arrive(FYPlateCarSearchModel model, GYCameraTypeModel camera)

@@ -26,6 +26,9 @@ public class ApiServer(string dataDir)
     void Serve(HttpListenerContext context)
     {
         using HttpListenerResponse response = context.Response;
+        // One request a connection: Mono's client sometimes sends on a kept-alive connection that
+        // the listener has already dropped.
+        response.KeepAlive = false;
         string path = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath).TrimStart('/');
         string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
         string? reply = null;

@@ -223,7 +223,8 @@ public class TdsServer(string dataDir)
         {
             case 'I': w.Write((byte)4); w.Write(Convert.ToInt32(value)); break;
             case 'B': w.Write((byte)8); w.Write(Convert.ToInt64(value)); break;
-            case 'F': w.Write((byte)8); w.Write(Convert.ToDouble(value)); break;
+            // '' reads as 0, as SQL Server stores it in a float column.
+            case 'F': w.Write((byte)8); w.Write(value is "" ? 0.0 : Convert.ToDouble(value)); break;
             case 'D':
                 w.Write((byte)8);
                 w.Write((date!.Value.Date - new DateTime(1900, 1, 1)).Days);
