@@ -503,7 +503,7 @@ namespace VzClientSDKDemo
         /// Returns the car update batch followed by one workzj line priced at the wash item's unit
         /// price, with 工时数 fixed at 1.
         /// </summary>
-        private static string InsterWorkZj(FYPlateCarSearchModel model, XcModel xcModel, GYCameraTypeModel cameraModel, bool isAppointYwy)
+        private static string InsertWorkZj(FYPlateCarSearchModel model, XcModel xcModel, GYCameraTypeModel cameraModel, bool isAppointYwy)
         {
             string str = string.Format(
                 "INSERT INTO workzj(工号,项目名称,金额,承修班组,承修人,操作员,购货单位,车牌号,日期,总价,fac_id,工时数,故障现象,故障原因)  VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{6}','{7}',CONVERT(varchar,GETDATE(),120),'{8}','{9}',1,'','')",
@@ -609,7 +609,7 @@ namespace VzClientSDKDemo
                 SqlText(string.Format("{0} {1}-{2}({3})", model.CarNumber, model.LogMoel, model.CarMode, xcModel.XcLb)),
                 "1",
                 SqlText(model.FacID), SqlText(model.NowTime), SqlText(model.NowTime));
-            return str + str2 + InsterWorkZj(model, xcModel, cameraModel, isAppointYwy);
+            return str + str2 + InsertWorkZj(model, xcModel, cameraModel, isAppointYwy);
         }
 
         public static string InsertCar(string carNumber)
@@ -719,7 +719,7 @@ namespace VzClientSDKDemo
                                 if (!jcdModel.IsRecur)
                                 {
                                     //insert进厂店
-                                    FYUpDateOrInsModel upDateOrInsModel = until.UpdateOrInsSql(InsterWorkZj(model, xcModel, cameraModel, isAppointYwy));
+                                    FYUpDateOrInsModel upDateOrInsModel = until.UpdateOrInsSql(InsertWorkZj(model, xcModel, cameraModel, isAppointYwy));
                                     Console.WriteLine("jcdModel = {0},{1},{2}", jcdModel.IsRecur, xcModel.XcName, upDateOrInsModel.isChange);
                                 }
                             }
@@ -1001,22 +1001,22 @@ namespace VzClientSDKDemo
                     model.WeChatUser = "1";
                 }
 
-                string b64Img = "";
+                string picUrl = "";
                 string path = model.Path;
 
                 if (model.CarNumber != null && model.CarNumber.ToString().Length > 0)
                 {
                     //传图片
-                    b64Img = UpDataImage(path, model.CarNumber.ToString().Trim()).ToString();
+                    picUrl = UpDataImage(path, model.CarNumber.ToString().Trim()).ToString();
 
                     // Strips the quotes from the upload reply, then wraps it in exactly one pair.
-                    b64Img = b64Img.Replace("\"", "");
+                    picUrl = picUrl.Replace("\"", "");
 
-                    b64Img = "\"" + b64Img + "\"";
+                    picUrl = "\"" + picUrl + "\"";
 
                 }
 
-                model.PicUrl = b64Img;
+                model.PicUrl = picUrl;
 
                 // The manager push goes out even when the list is empty. The advisor push is sent
                 // only if there is at least one recipient.
