@@ -22,7 +22,6 @@ namespace VzClientSDKDemo
         private FYPlateCarSearchModel FyPlatemodel;
 
         private const int MaxPool = 10, MinPool = 5;
-        private const bool Asyn_Process = true;
         private const bool Mars = true;
         private const int Conn_Timeout = 15, Conn_Lifetime = 15;
         //缓存数据库连接池
@@ -77,7 +76,6 @@ namespace VzClientSDKDemo
         private SqlDataReader MyInitList(SqlConnection mysql, String sqlStr)
         {
             SqlCommand command;
-            SqlDataReader datareader;
             try
             {
                 mysql.Open();//建立连接 
@@ -92,10 +90,8 @@ namespace VzClientSDKDemo
             command.CommandType = CommandType.Text;
             command.CommandTimeout = Conn_Timeout;
             command.CommandText = sqlStr;
-            datareader = null;
-            datareader = command.ExecuteReader();
 
-            return datareader;
+            return command.ExecuteReader();
         }
         /// <summary>
         /// 得到时间串
@@ -736,13 +732,13 @@ namespace VzClientSDKDemo
                             if (isAutoNewJcd && xcModel != null)
                             {
                                 //先插入car 
-                                FYUpDateOrInsModel upDateOrInsModel = until.UpdateOrInsSql(InsertCar(model.CarNumber.ToString().Trim()));
+                                FYUpDateOrInsModel upDateOrInsModel = until.UpdateOrInsSql(InsertCar(model.CarNumber.Trim()));
                                 // isChange is true only when app_car reports at least one affected
                                 // row. If the procedure reports zero, no order is opened.
                                 if (upDateOrInsModel.isChange)
                                 {
                                     //查询返回
-                                    DataSet ds_json = until.SearchSqlWithDataTable(SelectCar(model.CarNumber.ToString().Trim()), GetMyCon());
+                                    DataSet ds_json = until.SearchSqlWithDataTable(SelectCar(model.CarNumber.Trim()), GetMyCon());
                                     for (int tab_index = 0; tab_index < ds_json.Tables.Count; tab_index++)
                                     {
                                         for (int i = 0; i < ds_json.Tables[tab_index].Rows.Count; i++)
@@ -967,7 +963,7 @@ namespace VzClientSDKDemo
                 List<string> mbidSa = new List<string>();
 
                 //进厂会给对应的服务经理发信息 客户经理 
-                string displayUserManger = (model.UserManger.ToString().Trim().Length > 1) ? model.UserManger.ToString().Trim() : model.SA.ToString().Trim();
+                string displayUserManger = (model.UserManger.Trim().Length > 1) ? model.UserManger.Trim() : model.SA.Trim();
 
                 ArrayList arrayList = (ArrayList)FYApiServer.SearchPushUser();
                 foreach (PushUserModel pushmodel in arrayList)
@@ -980,7 +976,7 @@ namespace VzClientSDKDemo
                     {
                         // Service advisors receive the push only for their own fac. A non-numeric
                         // FacId throws and ends the whole push.
-                        if (int.Parse(pushmodel.FacId.ToString()) == int.Parse(model.FacID.ToString()))
+                        if (int.Parse(pushmodel.FacId) == int.Parse(model.FacID))
                         {
                             mbidSa.Add(pushmodel.Mbid);
                         }
@@ -1004,10 +1000,10 @@ namespace VzClientSDKDemo
                 string picUrl = "";
                 string path = model.Path;
 
-                if (model.CarNumber != null && model.CarNumber.ToString().Length > 0)
+                if (model.CarNumber != null && model.CarNumber.Length > 0)
                 {
                     //传图片
-                    picUrl = UpDataImage(path, model.CarNumber.ToString().Trim()).ToString();
+                    picUrl = UpDataImage(path, model.CarNumber.Trim()).ToString();
 
                     // Strips the quotes from the upload reply, then wraps it in exactly one pair.
                     picUrl = picUrl.Replace("\"", "");
@@ -1062,7 +1058,7 @@ namespace VzClientSDKDemo
 
 
             postData.Add("ValuesTag", FYHttpServer.Serialize(boss_Array));
-            postData.Add("Title", sendText + ConfigHelper.GetAppConfig("company") + ":" + isWeChatUser + " " + model.CarNumber.ToString().Trim() + " 进厂" + model.ComeInCompanyText);
+            postData.Add("Title", sendText + ConfigHelper.GetAppConfig("company") + ":" + isWeChatUser + " " + model.CarNumber.Trim() + " 进厂" + model.ComeInCompanyText);
 
             postData.Add("SubTitle", string.Format("时间:{0}", model.NowTime));
             postData.Add("IconImageUrl", BackCarLogo(model.LogMoel));
@@ -1075,13 +1071,13 @@ namespace VzClientSDKDemo
                 model.IsNewUser.Equals("1")
                     ? "新客户进厂"
                     : string.Format("车主:{0},品牌型号:{1}-{2},单位:{3},{4},遗留问题:{5},资料完整度:{6}/9",
-                        model.CarContentName.ToString().Trim(), model.LogMoel.ToString().Trim(),
-                        model.CarMode.ToString().Trim(), model.CarUserName.ToString().Trim(),
-                        (model.UserManger.ToString().Trim().Length > 1) ?
-                            "客服经理:" + model.UserManger.ToString().Trim() :
-                            "服务顾问:" + model.SA.ToString().Trim()
-                            , model.HistoryQue.ToString().Trim(),
-                        model.MeansCompletepercentage.ToString().Trim()));
+                        model.CarContentName.Trim(), model.LogMoel.Trim(),
+                        model.CarMode.Trim(), model.CarUserName.Trim(),
+                        (model.UserManger.Trim().Length > 1) ?
+                            "客服经理:" + model.UserManger.Trim() :
+                            "服务顾问:" + model.SA.Trim()
+                            , model.HistoryQue.Trim(),
+                        model.MeansCompletepercentage.Trim()));
 
 
             postData.Add("Type", "Plate"); //发模板
@@ -1092,8 +1088,7 @@ namespace VzClientSDKDemo
             // The local photo path is cleared before serializing, so it is not sent in TypeContent
             // and model.Path stays empty afterwards.
             model.Path = "";
-            FYPlateBaseModel yTModel = model;
-            string typeContent = FYHttpServer.Serialize(new ArrayList() { yTModel });
+            string typeContent = FYHttpServer.Serialize(new ArrayList() { model });
             postData.Add("TypeContent", typeContent);
 
             string str = FYHttpServer.SendPost(url, postData, "post");
