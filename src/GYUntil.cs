@@ -111,63 +111,37 @@ namespace VzClientSDKDemo
             if (LED.InitLibrary(1, 1500, false))
             {
                 //初始化成功,开始正常对LED屏操作
-                try
+                //存储当前正在通讯的IP字符具体请参考控制器的手册
+                StringBuilder strIP = new StringBuilder(100000);
+                strIP.Append(Ip_Address);
+                LED.SetParams(1, 1500, true, strIP);
+
+                LED.Control(strIP, 8800, 1, 16);
+                LED.SetTime(strIP, 8800, DateTime.Now);
+                //因 语音与文字分开播报，则需要判断 
+                //发送文字
+                // type "sound" sends voice only, "screen" sends text only, and any other value
+                // sends both.
+                if (!type.Equals("sound"))
                 {
-                    //存储当前正在通讯的IP字符具体请参考控制器的手册
-                    StringBuilder strIP = new StringBuilder(100000);
-                    strIP.Append(Ip_Address);
-                    LED.SetParams(1, 1500, true, strIP);
+                    StringBuilder _text = new StringBuilder();
 
-                    bool retControll = LED.Control(strIP, 8800, 1, 16);
-                    bool retTime = LED.SetTime(strIP, 8800, DateTime.Now);
-                    //因 语音与文字分开播报，则需要判断 
-                    //发送文字
-                    bool retText = false;
-                    bool retSound = false;
-                    // type "sound" sends voice only, "screen" sends text only, and any other value
-                    // sends both.
-                    if (!type.Equals("sound"))
-                    {
-                        StringBuilder _text = new StringBuilder();
-
-                        _text.Append(screenText);
-                        //发送文字时先选择要发送的程序
-                        retText = LED.SendText(strIP, 8800, 1, _text, 1, 3, 0, 2, 1, 2, 64, 16, 1, 3, 2);
-                    }
-                    if (!type.Equals("screen"))
-                    {
-                        StringBuilder _voiceText = new StringBuilder();
-                        _voiceText.Append(soundText);
-                        int voiceStay = 2;
-                        int voiceNumber = 2;
-
-                        int voiceSpeed = 5;
-
-                        int voiceTone = 5;
-                        //语音播放
-                        retSound = LED.SendSound(strIP, 8800, _voiceText, voiceStay, voiceNumber, voiceSpeed, voiceTone, false);
-                    }
-
-                   
-                    if (retControll)
-                    {
-                        try
-                        {
-                            if (retText & retSound)
-                            {
-                                
-                            }
-                        }
-                        catch (Exception)
-                        {
-                            throw;
-                        }
-
-                    }
+                    _text.Append(screenText);
+                    //发送文字时先选择要发送的程序
+                    LED.SendText(strIP, 8800, 1, _text, 1, 3, 0, 2, 1, 2, 64, 16, 1, 3, 2);
                 }
-                catch (Exception)
+                if (!type.Equals("screen"))
                 {
-                    throw;
+                    StringBuilder _voiceText = new StringBuilder();
+                    _voiceText.Append(soundText);
+                    int voiceStay = 2;
+                    int voiceNumber = 2;
+
+                    int voiceSpeed = 5;
+
+                    int voiceTone = 5;
+                    //语音播放
+                    LED.SendSound(strIP, 8800, _voiceText, voiceStay, voiceNumber, voiceSpeed, voiceTone, false);
                 }
             }
         }
